@@ -1,0 +1,33 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace quaritor.Neptune.Sync.Remote
+{
+   public class InvokeResponse
+   {
+      public int Code { set; get; }
+      public string Message { set; get; }
+
+      public List<string> Messages { set; get; } = new List<string>();
+      public string JsonPayload { set; get; }
+   }
+
+   public class LambdaServerInvoker : IServerInvoker
+   {
+      /// <summary>
+      /// Every call goes to this fixed region.
+      /// </summary>
+      private const string REGION = "us-east-1";
+
+      /// <summary>
+      /// The response always reports code 0 and echoes the request payload; the result of the
+      /// remote call is not used.
+      /// </summary>
+      public Task<InvokeResponse> Invoke(string apiFunction, AccessCredentials credentials, string payload)
+      {
+          LambdaInvoker.InvokeLambdaFunction(credentials.AccessKeyId, credentials.SecretAccessKey, credentials.SessionToken, REGION, apiFunction, payload);
+          var response = new InvokeResponse { Code = 0, Message = "Success", JsonPayload = payload};
+          return Task.FromResult(response);
+      }
+   }
+}
