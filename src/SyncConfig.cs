@@ -53,7 +53,7 @@ public class SyncConfig
 
    private static void ValidateApiFunctionMap(Dictionary<string, string> apiFunctionMap)
    {
-      EnsureMapKey(apiFunctionMap, RemoteServiceResolver<object>.SYNC_TABLE_RESOLVER_ID);
+      EnsureMapKey(apiFunctionMap, RemoteServiceResolver<IStoreDelta>.SYNC_TABLE_RESOLVER_ID);
       EnsureMapKey(apiFunctionMap, RemoteServiceQuery.SYNC_QUERY_TABLE_ID);
    }
 

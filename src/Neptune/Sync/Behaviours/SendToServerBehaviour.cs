@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 
 namespace quaritor.Neptune.Sync.Behaviours
 {
-	public class SendToServerBehaviour<TStoreDelta> : IBehaviour
+	public class SendToServerBehaviour<TStoreDelta> : IBehaviour where TStoreDelta : class, IStoreDelta
     {
 		[BehaviourDo]
 		public async Task DoAsync( SyncOpData syncOpData, PipeContext pipeContext )

@@ -16,7 +16,7 @@ namespace quaritor.Neptune.Sync.Controller
     /// and push up if there are any items out of
     /// sync or missing on the target server. 
     /// </summary>
-    public class SyncerController<TStoreDelta>
+    public class SyncerController<TStoreDelta> where TStoreDelta : class, IStoreDelta
     {
         /// <summary>
         /// One pipeline per phase: commit, get, delete and remote-missing push; built once in the

@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using quaritor.Neptune.Models;
 
 
 namespace quaritor.Neptune.Sync.DataObjects;

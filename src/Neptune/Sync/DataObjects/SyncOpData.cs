@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json.Converters;
-using quaritor.Neptune.Models;
 using quaritor.Neptune.Pipeline;
 using quaritor.Neptune.Store;
 using quaritor.Neptune.Sync.Remote;

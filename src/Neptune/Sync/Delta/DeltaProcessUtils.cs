@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using quaritor.Neptune.Models;
 using quaritor.Neptune.Sync.DataObjects;
-using quaritor.Neptune.Sync.Table;
 
 namespace quaritor.Neptune.Sync.Delta;
 
@@ -42,8 +40,9 @@ public static class DeltaProcessUtils
         {
             
             var sItem = toUpdate as ISyncableObject;
-            // Items that produced no delta give null here, so the next line would throw for them.
+            // Items that produced no delta keep their own timestamps.
             var tableResolver = updateDeltas.FirstOrDefault(x => NeptuneId.Value(x) == NeptuneId.Value(sItem));
+            if (tableResolver == null) return;
             // Taking the per-key maximum means neither the item nor the delta loses a newer field
             // time; both then hold the same merged dictionary.
             var ts = TimestampsDelta.Merge(sItem!.UnixTimeStamps, tableResolver.UnixTimeStamps);

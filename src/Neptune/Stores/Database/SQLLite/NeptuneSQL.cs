@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using quaritor.Mediation.CommandPattern;
-using quaritor.Mediation.CommandPattern.StacklessCommands;
 using quaritor.Neptune.Store;
 
 namespace quaritor.Neptune.Stores.Database.SQLLite
