@@ -35,8 +35,10 @@ namespace quaritor.Neptune.Sync.Behaviours
 				}
 			}
 
-			// The edited tree is written back onto the same instance instead of a new object.
-			JsonConvert.PopulateObject( jObject.ToString(), target );
+			// The edited tree is written back onto the same instance instead of a new object;
+			// its members are replaced, so collections are not appended to.
+			JsonConvert.PopulateObject( jObject.ToString(), target,
+				new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace } );
 		}
 	}
 }

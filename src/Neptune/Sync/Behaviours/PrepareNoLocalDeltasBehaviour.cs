@@ -86,7 +86,7 @@ namespace quaritor.Neptune.Sync.Behaviours
 
 			// The class name is placed straight into the where clause text, so the clause depends
 			// on exactly what GetSyncClassName returns.
-			var deltas = await store.GetNIds( subjectType,
+			var deltas = await store.GetNIds( NeptuneSync.StoreDeltaType,
 				new WhereClauses(
 					$"table_name = '{className}'" ) );
 			return deltas

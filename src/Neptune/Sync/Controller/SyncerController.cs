@@ -136,8 +136,8 @@ namespace quaritor.Neptune.Sync.Controller
             var syncOps = CreateSyncOpData<T>(serviceCredentials, ActionType.Delete, syncTimeNowUnix, since);
             var deleteResponse = await _neptuneDeleteTable.SyncDelete(syncOps);
             // Ids removed by the delete phase are counted both as deleted and as updated.
-            syncResults.DeletedIds.AddRange(syncOps.RemoteChangedIds);
-            syncResults.UpdatedIds.AddRange(syncOps.RemoteChangedIds);
+            syncResults.DeletedIds.AddRange(syncOps.RemoteDeletedIds);
+            syncResults.UpdatedIds.AddRange(syncOps.RemoteDeletedIds);
             syncResults.PipelineMessages.AddRange(deleteResponse.Messages);
         }
 

@@ -20,14 +20,13 @@ namespace quaritor.Neptune.Sync.Remote
       private const string REGION = "us-east-1";
 
       /// <summary>
-      /// The response always reports code 0 and echoes the request payload; the result of the
-      /// remote call is not used.
+      /// The response reports code 0 and carries the function's response body as its payload.
       /// </summary>
-      public Task<InvokeResponse> Invoke(string apiFunction, AccessCredentials credentials, string payload)
+      public async Task<InvokeResponse> Invoke(string apiFunction, AccessCredentials credentials, string payload)
       {
-          LambdaInvoker.InvokeLambdaFunction(credentials.AccessKeyId, credentials.SecretAccessKey, credentials.SessionToken, REGION, apiFunction, payload);
-          var response = new InvokeResponse { Code = 0, Message = "Success", JsonPayload = payload};
-          return Task.FromResult(response);
+          var body = await LambdaInvoker.InvokeLambdaFunctionAsync(credentials.AccessKeyId, credentials.SecretAccessKey, credentials.SessionToken, REGION, apiFunction, payload);
+          var response = new InvokeResponse { Code = 0, Message = "Success", JsonPayload = body};
+          return response;
       }
    }
 }
