@@ -1,0 +1,40 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using quaritor.Neptune.Stubs;
+using quaritor.Neptune.Sync;
+using quaritor.Neptune.Sync.DataObjects;
+using quaritor.Neptune.Sync.Remote;
+using Xunit;
+
+namespace quaritor.Neptune.Tests
+{
+    public class RemoteCallTests
+    {
+        [Fact]
+        public async Task QueryGathersEveryPageAndGetReturnsTheRowsOfTheIds()
+        {
+            TestSupport.InitSync(new MemoryServerInvoker { PageSize = 2 });
+            var user = new AccessCredentials { IdentityId = "u" };
+            var deltas = Enumerable.Range(0, 5).Select(i => new DeltaDTO
+            {
+                NId = $"n{i}",
+                Updates = new Dictionary<string, object> { { "title", $"t{i}" }, { "modified_at", 10 * i } },
+                UnixTimeStamps = new TimestampsDelta { { "title", 1 }, { "modified_at", 1 } },
+            }).ToList();
+            var resolved = await RemoteServiceResolver<StoreDelta>.SendToResolveTable("u", user, TableMapInfo.From<Note>("notes", "user_id"), 0, deltas);
+            Assert.True(resolved.Success);
+            Assert.Equal(5, resolved.ReturnDeltaCount);
+
+            var pages = 0;
+            var conditions = new[] { new { op = "GT", args = new object[] { "modified_at", 10 } } };
+            var changed = await RemoteServiceQuery.QueryTableDataAsyncTask<DeltaDTO>("u", user, "notes", "user_id", "nid", null, new[] { "nid" }, conditions, (response, index, total, items) => pages++);
+            Assert.Equal(new[] { "n2", "n3", "n4" }, changed.Items.Select(item => item.NId));
+            Assert.Equal(2, pages);
+
+            var rows = await RemoteServiceResolver<StoreDelta>.GetTableDataAsyncTask<JObject>(user, new List<string> { "n1", "n3" });
+            Assert.Equal(new[] { "t1", "t3" }, rows.Select(row => (string)row["title"]));
+        }
+    }
+}

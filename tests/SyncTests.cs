@@ -1,0 +1,100 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using quaritor.Neptune.Pipeline;
+using quaritor.Neptune.Store;
+using quaritor.Neptune.Stubs;
+using quaritor.Neptune.Sync;
+using quaritor.Neptune.Sync.Behaviours;
+using quaritor.Neptune.Sync.Controller;
+using quaritor.Neptune.Sync.DataObjects;
+using quaritor.Neptune.Sync.Remote;
+using Xunit;
+
+namespace quaritor.Neptune.Tests
+{
+    public class SyncTests
+    {
+        private static readonly TableOnlineNameMap Tables = new TableOnlineNameMap(TableMapInfo.From<Note>("notes", "user_id"));
+
+        private static NeptunePipeline LocalPipeline(INeptuneStore store, long now = 0)
+        {
+            return new NeptunePipeline(new SyncDeltaCommitBehaviour<StoreDelta>(store) { UTCUnixTimStampNow = () => (uint)now }, new SyncStoreBehaviour(store));
+        }
+
+        private static Task Save(INeptuneStore store, params Note[] notes)
+        {
+            return SyncExecuteBehaviours.Commit<Note>(LocalPipeline(store), new SyncOpData(typeof(Note)) { Items = notes.Cast<object>().ToList() });
+        }
+
+        private static async Task<List<string>> Sorted(Task<List<string>> ids) => (await ids).OrderBy(id => id).ToList();
+
+        private static async Task<Note> Get(INeptuneStore store, string id)
+        {
+            return (Note)(await store.GetAsync(typeof(Note), new List<string> { id })).Items.SingleOrDefault();
+        }
+
+        [Fact]
+        public async Task SyncCarriesNewItemsEditsAndDeletionsBetweenTwoStores()
+        {
+            TestSupport.InitSync(new MemoryServerInvoker());
+            var user = new AccessCredentials { IdentityId = "user-1" };
+            var storeA = TestSupport.FileStore();
+            var storeB = TestSupport.FileStore();
+            var syncA = new SyncerController<StoreDelta>(Tables, storeA);
+            var syncB = new SyncerController<StoreDelta>(Tables, storeB);
+            var steps = new List<int>();
+            SyncResult heard = null;
+            syncA.OnEvents = e => steps.Add(e.CurrentProgress);
+            syncA.OnSyncResult = result => heard = result;
+
+            await Save(storeA, new Note { NId = "n1", Title = "t", Body = "b", ModifiedAt = 100 }, new Note { NId = "n2", Title = "u", ModifiedAt = 100 });
+            var pushed = await syncA.Sync<Note>(user);
+            var pulled = await syncB.Sync<Note>(user);
+
+            Assert.False(pushed.HasError);
+            Assert.Equal(new[] { "n1", "n2" }, pushed.PushedIds.OrderBy(id => id));
+            Assert.Equal(new[] { 0, 1, 2, 3, 4 }, steps);
+            Assert.Same(pushed, heard);
+            Assert.Empty(await storeA.GetNIds(typeof(StoreDelta)));
+            Assert.Equal(new[] { "n1", "n2" }, pulled.UpdatedIds.OrderBy(id => id));
+            Assert.Equal("b", (await Get(storeB, "n1")).Body);
+
+            // Each side edits another field of n1, and B deletes n2.
+            await Save(storeA, new Note { NId = "n1", Title = "t-a", Body = "b", ModifiedAt = 200 });
+            await Save(storeB, new Note { NId = "n1", Title = "t", Body = "b-b", ModifiedAt = 300 });
+            await SyncExecuteBehaviours.DeleteAsync(LocalPipeline(storeB, 400), new SyncOpData(typeof(Note)) { Ids = { "n2" } });
+            var pushedB = await syncB.Sync<Note>(user);
+            var mergedA = await syncA.Sync<Note>(user);
+            var mergedB = await syncB.Sync<Note>(user);
+
+            Assert.Contains("n2", pushedB.PushedIds);
+            Assert.Contains("n2", mergedA.DeletedIds);
+            Assert.Contains("n1", mergedB.UpdatedIds);
+            foreach (var store in new[] { storeA, storeB })
+            {
+                var note = await Get(store, "n1");
+                Assert.Equal(("t-a", "b-b"), (note.Title, note.Body));
+                Assert.Equal(new[] { "n1" }, await store.GetNIds(typeof(Note)));
+            }
+        }
+
+        [Fact]
+        public async Task ForceDeltaUpdateGivesDeltasToLocalItemsTheServerLacks()
+        {
+            TestSupport.InitSync(new MemoryServerInvoker());
+            // ForceDeltaUpdate asks the server without credentials, as the anonymous user.
+            var anonymous = new AccessCredentials();
+            var store = TestSupport.FileStore();
+            var controller = new SyncerController<StoreDelta>(Tables, store);
+            await Save(store, new Note { NId = "n1", Title = "on server", ModifiedAt = 100 });
+            await controller.Sync<Note>(anonymous);
+            await store.CommitAsync(typeof(Note), new List<object> { new Note { NId = "n3", Title = "local only", ModifiedAt = 100 } });
+
+            await controller.ForceDeltaUpdate<Note>();
+
+            var delta = (StoreDelta)Assert.Single((await store.GetAsync(typeof(StoreDelta), null)).Items);
+            Assert.Equal(("Note-n3", "local only"), (delta.Id, delta.Updates["title"]));
+        }
+    }
+}
