@@ -4,6 +4,7 @@ using quaritor.Neptune.Sync;
 using quaritor.Neptune.Sync.Behaviours;
 using quaritor.Neptune.Sync.DataObjects;
 using quaritor.Neptune.Sync.Delta;
+using quaritor.Example;
 using Xunit;
 
 namespace quaritor.Neptune.Tests
@@ -92,13 +93,13 @@ namespace quaritor.Neptune.Tests
         [Fact]
         public void UpdateByQueryWritesOneUpdatePerChange()
         {
-            var delta = new StoreDelta { Id = "Note-n1", TableName = "Note" };
+            var delta = new StoreDelta { Id = "TodoItem-n1", TableName = "TodoItem" };
             delta.SetChange("count", 3);
             delta.SetChange("size", 4);
 
-            var query = new ProcessReturnDeltasForCommitBehaviour().UpdateByQuery<Note>(delta);
+            var query = new ProcessReturnDeltasForCommitBehaviour().UpdateByQuery<TodoItem>(delta);
 
-            Assert.Equal("UPDATE Note SET count = 3 WHERE nid = Note-n1;UPDATE Note SET size = 4 WHERE nid = Note-n1;", query);
+            Assert.Equal("UPDATE TodoItem SET count = 3 WHERE nid = TodoItem-n1;UPDATE TodoItem SET size = 4 WHERE nid = TodoItem-n1;", query);
         }
     }
 }

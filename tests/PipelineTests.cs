@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using quaritor.Neptune.Pipeline;
 using quaritor.Neptune.Sync.DataObjects;
+using quaritor.Example;
 using Xunit;
 
 namespace quaritor.Neptune.Tests
@@ -63,7 +64,7 @@ namespace quaritor.Neptune.Tests
         {
             var calls = new List<string>();
             var pipeline = new NeptunePipeline(new Recorder("a", calls), new Recorder("b", calls));
-            var context = new SyncOpData(typeof(Note));
+            var context = new SyncOpData(typeof(TodoItem));
 
             var response = await PipelineProcessesAsync.ProcessPipelineOperation(typeof(BehaviourCommitAttribute), pipeline, context);
 

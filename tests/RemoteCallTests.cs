@@ -6,6 +6,7 @@ using quaritor.Neptune.Stubs;
 using quaritor.Neptune.Sync;
 using quaritor.Neptune.Sync.DataObjects;
 using quaritor.Neptune.Sync.Remote;
+using quaritor.Example;
 using Xunit;
 
 namespace quaritor.Neptune.Tests
@@ -20,10 +21,10 @@ namespace quaritor.Neptune.Tests
             var deltas = Enumerable.Range(0, 5).Select(i => new DeltaDTO
             {
                 NId = $"n{i}",
-                Updates = new Dictionary<string, object> { { "title", $"t{i}" }, { "modified_at", 10 * i } },
-                UnixTimeStamps = new TimestampsDelta { { "title", 1 }, { "modified_at", 1 } },
+                Updates = new Dictionary<string, object> { { "text", $"t{i}" }, { "modified_at", 10 * i } },
+                UnixTimeStamps = new TimestampsDelta { { "text", 1 }, { "modified_at", 1 } },
             }).ToList();
-            var resolved = await RemoteServiceResolver<StoreDelta>.SendToResolveTable("u", user, TableMapInfo.From<Note>("notes", "user_id"), 0, deltas);
+            var resolved = await RemoteServiceResolver<StoreDelta>.SendToResolveTable("u", user, TableMapInfo.From<TodoItem>("notes", "user_id"), 0, deltas);
             Assert.True(resolved.Success);
             Assert.Equal(5, resolved.ReturnDeltaCount);
 
@@ -34,7 +35,7 @@ namespace quaritor.Neptune.Tests
             Assert.Equal(2, pages);
 
             var rows = await RemoteServiceResolver<StoreDelta>.GetTableDataAsyncTask<JObject>(user, new List<string> { "n1", "n3" });
-            Assert.Equal(new[] { "t1", "t3" }, rows.Select(row => (string)row["title"]));
+            Assert.Equal(new[] { "t1", "t3" }, rows.Select(row => (string)row["text"]));
         }
     }
 }

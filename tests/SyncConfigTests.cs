@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using quaritor.Neptune.Sync;
 using quaritor.Neptune.Sync.DataObjects;
 using quaritor.Neptune.Sync.Remote;
+using quaritor.Example;
 using Xunit;
 
 namespace quaritor.Neptune.Tests

@@ -9,29 +9,30 @@ using quaritor.Neptune.Sync.Behaviours;
 using quaritor.Neptune.Sync.Controller;
 using quaritor.Neptune.Sync.DataObjects;
 using quaritor.Neptune.Sync.Remote;
+using quaritor.Example;
 using Xunit;
 
 namespace quaritor.Neptune.Tests
 {
     public class SyncTests
     {
-        private static readonly TableOnlineNameMap Tables = new TableOnlineNameMap(TableMapInfo.From<Note>("notes", "user_id"));
+        private static readonly TableOnlineNameMap Tables = new TableOnlineNameMap(TableMapInfo.From<TodoItem>("notes", "user_id"));
 
         private static NeptunePipeline LocalPipeline(INeptuneStore store, long now = 0)
         {
             return new NeptunePipeline(new SyncDeltaCommitBehaviour<StoreDelta>(store) { UTCUnixTimStampNow = () => (uint)now }, new SyncStoreBehaviour(store));
         }
 
-        private static Task Save(INeptuneStore store, params Note[] notes)
+        private static Task Save(INeptuneStore store, params TodoItem[] items)
         {
-            return SyncExecuteBehaviours.Commit<Note>(LocalPipeline(store), new SyncOpData(typeof(Note)) { Items = notes.Cast<object>().ToList() });
+            return SyncExecuteBehaviours.Commit<TodoItem>(LocalPipeline(store), new SyncOpData(typeof(TodoItem)) { Items = items.Cast<object>().ToList() });
         }
 
         private static async Task<List<string>> Sorted(Task<List<string>> ids) => (await ids).OrderBy(id => id).ToList();
 
-        private static async Task<Note> Get(INeptuneStore store, string id)
+        private static async Task<TodoItem> Get(INeptuneStore store, string id)
         {
-            return (Note)(await store.GetAsync(typeof(Note), new List<string> { id })).Items.SingleOrDefault();
+            return (TodoItem)(await store.GetAsync(typeof(TodoItem), new List<string> { id })).Items.SingleOrDefault();
         }
 
         [Fact]
@@ -48,9 +49,9 @@ namespace quaritor.Neptune.Tests
             syncA.OnEvents = e => steps.Add(e.CurrentProgress);
             syncA.OnSyncResult = result => heard = result;
 
-            await Save(storeA, new Note { NId = "n1", Title = "t", Body = "b", ModifiedAt = 100 }, new Note { NId = "n2", Title = "u", ModifiedAt = 100 });
-            var pushed = await syncA.Sync<Note>(user);
-            var pulled = await syncB.Sync<Note>(user);
+            await Save(storeA, new TodoItem { NId = "n1", Text = "t", Done = false, ModifiedAt = 100 }, new TodoItem { NId = "n2", Text = "u", ModifiedAt = 100 });
+            var pushed = await syncA.Sync<TodoItem>(user);
+            var pulled = await syncB.Sync<TodoItem>(user);
 
             Assert.False(pushed.HasError);
             Assert.Equal(new[] { "n1", "n2" }, pushed.PushedIds.OrderBy(id => id));
@@ -58,15 +59,15 @@ namespace quaritor.Neptune.Tests
             Assert.Same(pushed, heard);
             Assert.Empty(await storeA.GetNIds(typeof(StoreDelta)));
             Assert.Equal(new[] { "n1", "n2" }, pulled.UpdatedIds.OrderBy(id => id));
-            Assert.Equal("b", (await Get(storeB, "n1")).Body);
+            Assert.Equal("t", (await Get(storeB, "n1")).Text);
 
             // Each side edits another field of n1, and B deletes n2.
-            await Save(storeA, new Note { NId = "n1", Title = "t-a", Body = "b", ModifiedAt = 200 });
-            await Save(storeB, new Note { NId = "n1", Title = "t", Body = "b-b", ModifiedAt = 300 });
-            await SyncExecuteBehaviours.DeleteAsync(LocalPipeline(storeB, 400), new SyncOpData(typeof(Note)) { Ids = { "n2" } });
-            var pushedB = await syncB.Sync<Note>(user);
-            var mergedA = await syncA.Sync<Note>(user);
-            var mergedB = await syncB.Sync<Note>(user);
+            await Save(storeA, new TodoItem { NId = "n1", Text = "t-a", Done = false, ModifiedAt = 200 });
+            await Save(storeB, new TodoItem { NId = "n1", Text = "t", Done = true, ModifiedAt = 300 });
+            await SyncExecuteBehaviours.DeleteAsync(LocalPipeline(storeB, 400), new SyncOpData(typeof(TodoItem)) { Ids = { "n2" } });
+            var pushedB = await syncB.Sync<TodoItem>(user);
+            var mergedA = await syncA.Sync<TodoItem>(user);
+            var mergedB = await syncB.Sync<TodoItem>(user);
 
             Assert.Contains("n2", pushedB.PushedIds);
             Assert.Contains("n2", mergedA.DeletedIds);
@@ -74,8 +75,8 @@ namespace quaritor.Neptune.Tests
             foreach (var store in new[] { storeA, storeB })
             {
                 var note = await Get(store, "n1");
-                Assert.Equal(("t-a", "b-b"), (note.Title, note.Body));
-                Assert.Equal(new[] { "n1" }, await store.GetNIds(typeof(Note)));
+                Assert.Equal(("t-a", true), (note.Text, note.Done));
+                Assert.Equal(new[] { "n1" }, await store.GetNIds(typeof(TodoItem)));
             }
         }
 
@@ -87,14 +88,14 @@ namespace quaritor.Neptune.Tests
             var anonymous = new AccessCredentials();
             var store = TestSupport.FileStore();
             var controller = new SyncerController<StoreDelta>(Tables, store);
-            await Save(store, new Note { NId = "n1", Title = "on server", ModifiedAt = 100 });
-            await controller.Sync<Note>(anonymous);
-            await store.CommitAsync(typeof(Note), new List<object> { new Note { NId = "n3", Title = "local only", ModifiedAt = 100 } });
+            await Save(store, new TodoItem { NId = "n1", Text = "on server", ModifiedAt = 100 });
+            await controller.Sync<TodoItem>(anonymous);
+            await store.CommitAsync(typeof(TodoItem), new List<object> { new TodoItem { NId = "n3", Text = "local only", ModifiedAt = 100 } });
 
-            await controller.ForceDeltaUpdate<Note>();
+            await controller.ForceDeltaUpdate<TodoItem>();
 
             var delta = (StoreDelta)Assert.Single((await store.GetAsync(typeof(StoreDelta), null)).Items);
-            Assert.Equal(("Note-n3", "local only"), (delta.Id, delta.Updates["title"]));
+            Assert.Equal(("TodoItem-n3", "local only"), (delta.Id, delta.Updates["text"]));
         }
     }
 }

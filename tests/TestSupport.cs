@@ -2,12 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Microsoft.Data.Sqlite;
-using Newtonsoft.Json;
-using quaritor.Neptune;
 using quaritor.Neptune.Stores.Database.SQLLite;
 using quaritor.Neptune.Sync;
 using quaritor.Neptune.Sync.DataObjects;
 using quaritor.Neptune.Sync.Remote;
+using quaritor.Example;
 using Xunit;
 
 // NeptuneSync holds one static configuration, so the tests run one at a time.
@@ -15,35 +14,6 @@ using Xunit;
 
 namespace quaritor.Neptune.Tests
 {
-    [SyncClass("Note")]
-    public class Note : ISyncableObject
-    {
-        [NeptuneId, SyncId("nid"), JsonProperty("nid")]
-        public string NId { get; set; }
-
-        [JsonProperty("title")]
-        public string Title { get; set; }
-
-        [JsonProperty("body")]
-        public string Body { get; set; }
-
-        [JsonProperty("modified_at")]
-        public long ModifiedAt { get; set; }
-
-        [JsonProperty("timestamps")]
-        public TimestampsDelta UnixTimeStamps { get; set; } = new TimestampsDelta();
-    }
-
-    public class PlainPayloadInjector : IPayloadInjector
-    {
-        public string InjectAppVersion(string payload) => payload;
-        public string InjectNetVersion(string payload, int netVersion) => payload;
-        public string InjectDeviceId(string payload) => payload;
-        public string InjectOs(string payload) => payload;
-        public string InjectBasics(string payload) => payload;
-        public string InjectResponseType(string payload, int responseType = 0) => payload;
-    }
-
     public static class TestSupport
     {
         public static Dictionary<string, string> FunctionMap() => new Dictionary<string, string>
