@@ -94,8 +94,9 @@ namespace quaritor.Neptune.Tests
             Assert.Empty(queue.UpcomingCommands);
             Assert.Equal(0, queue.TotalCommands);
 
+            var drained = Drained(queue);
             gate.SetResult();
-            await Task.Delay(50);
+            await drained;
             Assert.Equal(new[] { "x" }, ran);
         }
     }
