@@ -93,7 +93,7 @@ namespace quaritor.Example
             await PrintItems("laptop", laptop);
         }
 
-        private static NeptuneSQL<SqliteConnection> OpenStore(string path)
+        public static NeptuneSQL<SqliteConnection> OpenStore(string path)
         {
             return new NeptuneSQL<SqliteConnection>(new ConnectionReference<SqliteConnection>(new SqliteConnection($"Data Source={path}")));
         }
@@ -101,12 +101,12 @@ namespace quaritor.Example
         /// <summary>
         /// Local saves and deletes go through this pipeline, so each change is recorded as a delta.
         /// </summary>
-        private static NeptunePipeline LocalPipeline(INeptuneStore store)
+        public static NeptunePipeline LocalPipeline(INeptuneStore store)
         {
             return new NeptunePipeline(new SyncDeltaCommitBehaviour<StoreDelta>(store), new SyncStoreBehaviour(store));
         }
 
-        private static Task<PipelineResponse> Save(INeptuneStore store, params TodoItem[] items)
+        public static Task<PipelineResponse> Save(INeptuneStore store, params TodoItem[] items)
         {
             return SyncExecuteBehaviours.Commit<TodoItem>(LocalPipeline(store), new SyncOpData(typeof(TodoItem)) { Items = items.Cast<object>().ToList() });
         }

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using quaritor.Neptune.Pipeline;
 using quaritor.Neptune.Store;
 using quaritor.Neptune.Stubs;
 using quaritor.Neptune.Sync;
@@ -17,18 +16,6 @@ namespace quaritor.Neptune.Tests
     public class SyncTests
     {
         private static readonly TableOnlineNameMap Tables = new TableOnlineNameMap(TableMapInfo.From<TodoItem>("notes", "user_id"));
-
-        private static NeptunePipeline LocalPipeline(INeptuneStore store, long now = 0)
-        {
-            return new NeptunePipeline(new SyncDeltaCommitBehaviour<StoreDelta>(store) { UTCUnixTimStampNow = () => (uint)now }, new SyncStoreBehaviour(store));
-        }
-
-        private static Task Save(INeptuneStore store, params TodoItem[] items)
-        {
-            return SyncExecuteBehaviours.Commit<TodoItem>(LocalPipeline(store), new SyncOpData(typeof(TodoItem)) { Items = items.Cast<object>().ToList() });
-        }
-
-        private static async Task<List<string>> Sorted(Task<List<string>> ids) => (await ids).OrderBy(id => id).ToList();
 
         private static async Task<TodoItem> Get(INeptuneStore store, string id)
         {
@@ -49,7 +36,7 @@ namespace quaritor.Neptune.Tests
             syncA.OnEvents = e => steps.Add(e.CurrentProgress);
             syncA.OnSyncResult = result => heard = result;
 
-            await Save(storeA, new TodoItem { NId = "n1", Text = "t", Done = false, ModifiedAt = 100 }, new TodoItem { NId = "n2", Text = "u", ModifiedAt = 100 });
+            await Program.Save(storeA, new TodoItem { NId = "n1", Text = "t", Done = false, ModifiedAt = 100 }, new TodoItem { NId = "n2", Text = "u", ModifiedAt = 100 });
             var pushed = await syncA.Sync<TodoItem>(user);
             var pulled = await syncB.Sync<TodoItem>(user);
 
@@ -62,9 +49,11 @@ namespace quaritor.Neptune.Tests
             Assert.Equal("t", (await Get(storeB, "n1")).Text);
 
             // Each side edits another field of n1, and B deletes n2.
-            await Save(storeA, new TodoItem { NId = "n1", Text = "t-a", Done = false, ModifiedAt = 200 });
-            await Save(storeB, new TodoItem { NId = "n1", Text = "t", Done = true, ModifiedAt = 300 });
-            await SyncExecuteBehaviours.DeleteAsync(LocalPipeline(storeB, 400), new SyncOpData(typeof(TodoItem)) { Ids = { "n2" } });
+            await Program.Save(storeA, new TodoItem { NId = "n1", Text = "t-a", Done = false, ModifiedAt = 200 });
+            await Program.Save(storeB, new TodoItem { NId = "n1", Text = "t", Done = true, ModifiedAt = 300 });
+            var deletion = Program.LocalPipeline(storeB);
+            ((SyncDeltaCommitBehaviour<StoreDelta>)deletion.Behaviours[0]).UTCUnixTimStampNow = () => 400;
+            await SyncExecuteBehaviours.DeleteAsync(deletion, new SyncOpData(typeof(TodoItem)) { Ids = { "n2" } });
             var pushedB = await syncB.Sync<TodoItem>(user);
             var mergedA = await syncA.Sync<TodoItem>(user);
             var mergedB = await syncB.Sync<TodoItem>(user);
@@ -88,7 +77,7 @@ namespace quaritor.Neptune.Tests
             var anonymous = new AccessCredentials();
             var store = TestSupport.FileStore();
             var controller = new SyncerController<StoreDelta>(Tables, store);
-            await Save(store, new TodoItem { NId = "n1", Text = "on server", ModifiedAt = 100 });
+            await Program.Save(store, new TodoItem { NId = "n1", Text = "on server", ModifiedAt = 100 });
             await controller.Sync<TodoItem>(anonymous);
             await store.CommitAsync(typeof(TodoItem), new List<object> { new TodoItem { NId = "n3", Text = "local only", ModifiedAt = 100 } });
 

@@ -32,8 +32,7 @@ namespace quaritor.Neptune.Tests
         /// </summary>
         public static NeptuneSQL<SqliteConnection> FileStore(string path = null)
         {
-            path ??= Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
-            return new NeptuneSQL<SqliteConnection>(new ConnectionReference<SqliteConnection>(new SqliteConnection($"Data Source={path}")));
+            return Program.OpenStore(path ?? Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db"));
         }
     }
 }
