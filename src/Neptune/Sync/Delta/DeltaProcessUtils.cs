@@ -111,7 +111,8 @@ public static class DeltaProcessUtils
     private static readonly string[] IgnoredFields = new[] { "modified_at", "created_at", "ModifiedAt", "CreatedAt"};
     
     /// <summary>
-    /// Names of members marked SyncIgnore, computed once per type and then read from TypeOpCache.
+    /// Names of members marked SyncIgnore, as the diff names them, computed once per type and then
+    /// read from TypeOpCache.
     /// </summary>
     private static HashSet<string> GetSyncIgnoreNames(Type subjectType)
     {
@@ -120,7 +121,7 @@ public static class DeltaProcessUtils
             var syncIgnoreFields = subjectType.GetMembers(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Where(x => x.GetCustomAttribute<SyncIgnoreAttribute>() != null);
             members = new HashSet<System.Reflection.MemberInfo>(syncIgnoreFields.ToList());
             TypeOpCache.SyncIgnoreMembers.Add(subjectType, members);
-            var names = new HashSet<string>(members.Select(x => x.Name).ToList());
+            var names = new HashSet<string>(members.Select(x => x is PropertyInfo p ? ObjectDiffer.GetPropertyName(p) : x.Name).ToList());
             TypeOpCache.SyncIgnoreNames.Add(subjectType, names);
         }
      
