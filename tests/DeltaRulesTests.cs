@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Newtonsoft.Json;
 using quaritor.Neptune.Sync;
 using quaritor.Neptune.Sync.Behaviours;
@@ -78,16 +79,35 @@ namespace quaritor.Neptune.Tests
         }
 
         [Fact]
-        public void JsonPathPopulatorSetsMatchedPathsAndSkipsNullsAndMisses()
+        public void JsonPathPopulatorSetsPathsCreatesMissingStepsAndSkipsNulls()
         {
-            var target = new Shape { Name = "a", Both = "x", Parts = { new Part { Label = "p0" } } };
+            var target = new Shape { Name = "a", Both = "x", Child = null, Parts = { new Part { Label = "p0" } } };
 
             JsonPathPopulator.PopulateObjectWithJsonPaths(new Dictionary<string, object>
             {
-                { "name", "b" }, { "Child.label", "c" }, { "Parts[0].label", "q0" }, { "json_name", null }, { "missing", 1 },
+                { "name", "b" }, { "Child.label", "c" }, { "Parts[0].label", "q0" }, { "Parts[1].label", "q1" }, { "json_name", null }, { "missing", 1 },
             }, target);
 
-            Assert.Equal(("b", "x", "c", "q0"), (target.Name, target.Both, target.Child.Label, target.Parts[0].Label));
+            Assert.Equal(("b", "x", "c"), (target.Name, target.Both, target.Child.Label));
+            Assert.Equal(new[] { "q0", "q1" }, target.Parts.Select(p => p.Label));
+        }
+
+        public class DraftItem : TodoItem
+        {
+            [SyncIgnore, JsonProperty("draft")]
+            public string Draft { get; set; }
+        }
+
+        [Fact]
+        public void SyncIgnoreMembersNeverReachADelta()
+        {
+            var deltas = DeltaProcessUtils.ProcessItems(
+                new List<DraftItem> { new DraftItem { NId = "n1", Text = "t", Draft = "d" }, new DraftItem { NId = "n2", Text = "u", Draft = "new" } },
+                new List<DraftItem> { new DraftItem { NId = "n2", Text = "u", Draft = "old" } }, new List<IStoreDelta>());
+
+            var delta = Assert.Single(deltas);
+            Assert.Equal("TodoItem-n1", delta.Id);
+            Assert.DoesNotContain("draft", delta.Updates.Keys);
         }
 
         [Fact]
