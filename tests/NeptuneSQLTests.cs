@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
+using Newtonsoft.Json;
 using quaritor.Neptune.Store;
 using quaritor.Neptune.Stores.Database.SQLLite;
 using quaritor.Neptune.Sync.DataObjects;
@@ -48,6 +49,24 @@ namespace quaritor.Neptune.Tests
             Assert.Equal(new[] { "b" }, await store.GetNIds(typeof(TodoItem)));
             Assert.Equal(5, heard.Count);
             Assert.Same(deleted, heard[3]);
+        }
+
+        public class Book
+        {
+            [NeptuneId, JsonProperty("id")]
+            public int Id { get; set; }
+        }
+
+        [Fact]
+        public async Task NumericKeysMatchTheIdsGivenAsText()
+        {
+            var store = TestSupport.FileStore();
+            await store.CommitAsync(typeof(Book), new List<object> { new Book { Id = 1 }, new Book { Id = 2 }, new Book { Id = 3 } });
+
+            Assert.Single((await store.CommitAsync(typeof(Book), new List<object> { new Book { Id = 2 } })).Updated);
+            Assert.Equal(2, (await store.GetAsync(typeof(Book), new List<string> { "2", "3" })).Items.Count);
+            await store.DeleteAsync(typeof(Book), new List<string> { "2" });
+            Assert.Equal(new[] { "1", "3" }, await store.GetNIds(typeof(Book)));
         }
 
         [Fact]

@@ -154,7 +154,8 @@ namespace quaritor.Neptune.Stores.Database.SQLLite
         }
 
         /// <summary>
-        /// Creates the type's table once; gives its member columns.
+        /// Creates the type's table once; gives its member columns. The key column is TEXT, so
+        /// numeric keys compare with the ids given as strings.
         /// </summary>
         private List<string> CreateTable(Type type)
         {
@@ -162,7 +163,7 @@ namespace quaritor.Neptune.Stores.Database.SQLLite
             if (_createdTables.Add(type))
             {
                 var keyColumn = KeyColumn(type);
-                var definitions = columns.Select(column => column == keyColumn ? $"\"{column}\" PRIMARY KEY" : $"\"{column}\"");
+                var definitions = columns.Select(column => column == keyColumn ? $"\"{column}\" TEXT PRIMARY KEY" : $"\"{column}\"");
                 using (var create = Command($"CREATE TABLE IF NOT EXISTS \"{type.Name}\" ({string.Join(", ", definitions)}, {RECORD_COLUMN} TEXT)"))
                 {
                     create.ExecuteNonQuery();
