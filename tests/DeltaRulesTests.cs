@@ -5,6 +5,7 @@ using quaritor.Neptune.Sync;
 using quaritor.Neptune.Sync.Behaviours;
 using quaritor.Neptune.Sync.DataObjects;
 using quaritor.Neptune.Sync.Delta;
+using quaritor.Neptune.Sync.Remote;
 using quaritor.Example;
 using Xunit;
 
@@ -101,6 +102,7 @@ namespace quaritor.Neptune.Tests
         [Fact]
         public void SyncIgnoreMembersNeverReachADelta()
         {
+            TestSupport.InitSync(new LambdaServerInvoker());
             var deltas = DeltaProcessUtils.ProcessItems(
                 new List<DraftItem> { new DraftItem { NId = "n1", Text = "t", Draft = "d" }, new DraftItem { NId = "n2", Text = "u", Draft = "new" } },
                 new List<DraftItem> { new DraftItem { NId = "n2", Text = "u", Draft = "old" } }, new List<IStoreDelta>());
