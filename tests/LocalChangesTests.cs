@@ -1,8 +1,10 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
 using quaritor.Neptune.Pipeline;
 using quaritor.Neptune.Store;
+using quaritor.Neptune.Stores.Memory;
 using quaritor.Neptune.Sync;
 using quaritor.Neptune.Sync.Behaviours;
 using quaritor.Neptune.Sync.DataObjects;
@@ -51,6 +53,38 @@ namespace quaritor.Neptune.Tests
             var deleteDelta = (StoreDelta)Assert.Single((await store.GetAsync(typeof(StoreDelta), new List<string> { "TodoItem-n1" })).Items);
             Assert.Equal(300L, deleteDelta.Updates[SyncDTOFields.DELETED_AT]);
             Assert.Equal(300, deleteDelta.UnixTimeStamps[SyncDTOFields.DELETED_AT]);
+        }
+
+        [Fact]
+        public async Task CommitThroughACacheStoresTheSameDeltaAsWithout()
+        {
+            TestSupport.InitSync(new LambdaServerInvoker());
+            var stored = new List<string>();
+            foreach (var cache in new[] { null, new NeptuneCache() })
+            {
+                var store = TestSupport.FileStore();
+                await Program.Save(store, new TodoItem { NId = "k", Text = "K", ModifiedAt = 10 });
+                var pipeline = new NeptunePipeline(new SyncDeltaCommitBehaviour<StoreDelta>(store, cache), new SyncStoreBehaviour(store));
+                var get = new SyncOpData(typeof(TodoItem)) { Ids = { "k" } };
+
+                // A get fills the cache; the second commit diffs against what the first left there.
+                var responses = new List<PipelineResponse> { await SyncExecuteBehaviours.Get(pipeline, get) };
+                responses.Add(await SyncExecuteBehaviours.Commit<TodoItem>(pipeline, new SyncOpData(typeof(TodoItem)) { Items = { new TodoItem { NId = "k", Text = "K", Done = true, ModifiedAt = 20 } } }));
+                responses.Add(await SyncExecuteBehaviours.Get(pipeline, get));
+                responses.Add(await SyncExecuteBehaviours.Commit<TodoItem>(pipeline, new SyncOpData(typeof(TodoItem)) { Items = { new TodoItem { NId = "k", Text = "K2", Done = true, ModifiedAt = 30 } } }));
+
+                Assert.DoesNotContain(responses.SelectMany(r => r.Messages), m => m.Error);
+                if (cache != null)
+                {
+                    Assert.Equal("K2", ((TodoItem)Assert.Single(cache.Get(typeof(TodoItem), get.Ids))).Text);
+                }
+
+                var delta = (StoreDelta)Assert.Single((await store.GetAsync(typeof(StoreDelta), null)).Items);
+                Assert.Equal(new TimestampsDelta { { "nid", 10 }, { "text", 30 }, { "modified_at", 30 }, { SyncDTOFields.DELETED_AT, -1 }, { "done", 20 } }, delta.UnixTimeStamps);
+                stored.Add(JsonConvert.SerializeObject(delta));
+            }
+
+            Assert.Equal(stored[0], stored[1]);
         }
     }
 }

@@ -34,16 +34,19 @@ namespace quaritor.Neptune.Sync.Behaviours
 		[BehaviourCommit]
 		public async Task CommitAsync( IItems context, PipeContext pipeContext )
 		{
-			// Originals are read from the cache when one is given, but deltas are always committed
-			// to _store.
-			var store = (INeptuneStore) _cache ?? (INeptuneStore) _store;
-			var deltas = await SyncDeltaStoreUtil<TStoreDelta>.CreateDeltaFromOriginalStoreItemAsync( store, context.SubjectType, context.Items );
+			// The originals are the items' last saved state, read from the cache when one is given;
+			// deltas always come from and go to _store.
+			var ids = context.Items.Select( x => NeptuneId.Value( x ) ).ToList();
+			var deltas = _cache == null
+				? await SyncDeltaStoreUtil<TStoreDelta>.CreateDeltaFromOriginalStoreItemAsync( _store, context.SubjectType, context.Items )
+				: SyncDeltaStoreUtil<TStoreDelta>.CreateDeltaItems( context.SubjectType, _cache.Get( context.SubjectType, ids ),
+					await SyncDeltaStoreUtil<TStoreDelta>.GetLocalStoredDeltas( _store, context.SubjectType, ids ), context.Items );
 
 			var result = await _store.CommitAsync( typeof(TStoreDelta), deltas.Cast<object>().ToList() );
 
 			// The cache is updated only after the store commit completes, so a commit that throws
 			// leaves the cache untouched.
-			_cache?.AddRange( deltas, context.SubjectType );
+			_cache?.AddRange( context.Items, context.SubjectType );
 
 			pipeContext.AddMessage( $"Deltas Updated[{deltas.Count}] StoreAdded[{result.Added?.Count ?? 0}] StoreUpdated[{result.Updated?.Count ?? 0}]" );
 		}
@@ -66,18 +69,17 @@ namespace quaritor.Neptune.Sync.Behaviours
 				return;
 			}
 
-			// The cache is expected to return a List<object> of TStoreDelta; any other shape
-			// throws at the cast.
-			var deltas = ((List<object>) _cache.Get( context.SubjectType, context.Ids )).Cast<TStoreDelta>();
+			// The cache holds the subject items themselves.
+			var cachedItems = _cache.Get( context.SubjectType, context.Ids );
 
-			var deltaFoundIds = deltas.Select( x => NeptuneId.Value( x ) ).ToList();
-			var missingIds = context.Ids.Except( deltaFoundIds ); // Get the items that are not in the cache
+			var cachedIds = cachedItems.Select( x => NeptuneId.Value( x ) ).ToList();
+			var missingIds = context.Ids.Except( cachedIds ); // Get the items that are not in the cache
 			if ( missingIds?.Count() <= 0 )
 			{
 				return;
 			}
 
-			// Get delta from store 
+			// Get items from store
 			var sr = await _store.GetAsync( context.SubjectType, context.Ids );
 			if ( sr.Items?.Count <= 0 || sr.Items == null )
 			{
