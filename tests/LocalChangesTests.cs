@@ -21,7 +21,7 @@ namespace quaritor.Neptune.Tests
         {
             TestSupport.InitSync(new LambdaServerInvoker());
             var store = TestSupport.FileStore();
-            var pipeline = new NeptunePipeline(new SyncDeltaCommitBehaviour<StoreDelta>(store), new SyncStoreBehaviour(store));
+            var pipeline = Program.LocalPipeline(store);
 
             await SyncExecuteBehaviours.Commit<TodoItem>(pipeline, new SyncOpData(typeof(TodoItem))
             {
