@@ -37,17 +37,18 @@ namespace quaritor.Neptune.Tests
             var gate = StartBlockingCommand(queue, ran);
             queue.AddAndRun("locked", () => ran.Add("locked"), cannotSkip: true);
             queue.AddAsyncAndRun("async", async () => { await Task.Yield(); ran.Add("async"); });
+            queue.AddAndRun("locked2", () => ran.Add("locked2"), cannotSkip: true);
             queue.AddAndRun("plain", () => ran.Add("plain"));
             queue.PushAndRun("pushed", () => ran.Add("pushed"));
             queue.PushAsyncAndRun("pushedAsync", async () => { await Task.Yield(); ran.Add("pushedAsync"); });
 
-            Assert.Equal(new[] { "locked", "pushedAsync", "pushed", "async", "plain" }, queue.GetAllUpcomingCommands());
+            Assert.Equal(new[] { "locked", "async", "locked2", "pushedAsync", "pushed", "plain" }, queue.GetAllUpcomingCommands());
             Assert.Equal("locked", queue.PeekUpcoming().SubjectId);
             var drained = Drained(queue);
             gate.SetResult();
             await drained;
 
-            Assert.Equal(new[] { "first", "locked", "pushedAsync", "pushed", "async", "plain" }, ran);
+            Assert.Equal(new[] { "first", "locked", "async", "locked2", "pushedAsync", "pushed", "plain" }, ran);
             Assert.Null(queue.PeekUpcoming());
         }
 

@@ -122,16 +122,16 @@ namespace quaritor.Mediation.CommandPattern
         /// </summary>
         public void AddPriorityCommand(ICommand command)
         {
-            // Finds the first command that can be skipped. With queue [no-skip, no-skip,
-            // skippable] the new command goes in at index 2; if all are no-skip it goes at the
-            // end.
+            // Goes in just after the last command that cannot be skipped. With queue [no-skip,
+            // skippable, no-skip, skippable] the new command goes in at index 3; if all are
+            // no-skip it goes at the end.
             int index = 0;
             // We need to skip all commands which Cannot be skipped
-            for (index = 0; index < TotalCommands; index++)
+            for (int i = 0; i < TotalCommands; i++)
             {
-                if (!_commandQueue[index].CannotSkip)
+                if (_commandQueue[i].CannotSkip)
                 {
-                    break;
+                    index = i + 1;
                 }
             }
             
