@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography;
@@ -28,8 +29,8 @@ namespace quaritor.Neptune.Sync.Remote
 			var utcNow = DateTime.UtcNow;
 			// One timestamp feeds both the header and the credential scope; if they were taken at
 			// different moments the signature would not match near a second or day boundary.
-			var amzDate = utcNow.ToString("yyyyMMddTHHmmssZ");
-			var dateStamp = utcNow.ToString("yyyyMMdd");
+			var amzDate = utcNow.ToString("yyyyMMddTHHmmssZ", CultureInfo.InvariantCulture);
+			var dateStamp = utcNow.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
 
 			request.Headers["X-Amz-Date"] = amzDate;
 			// The token is both sent and signed only when present, so long-term keys work without
@@ -130,8 +131,8 @@ namespace quaritor.Neptune.Sync.Remote
             request.Method = "POST";
             request.ContentType = "application/json";
             var utcNow = DateTime.UtcNow;
-            var amzDate = utcNow.ToString("yyyyMMddTHHmmssZ");
-            var dateStamp = utcNow.ToString("yyyyMMdd");
+            var amzDate = utcNow.ToString("yyyyMMddTHHmmssZ", CultureInfo.InvariantCulture);
+            var dateStamp = utcNow.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
 
             request.Headers["X-Amz-Date"] = amzDate;
             if (!string.IsNullOrEmpty(sessionToken))
