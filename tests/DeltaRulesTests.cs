@@ -44,6 +44,7 @@ namespace quaritor.Neptune.Tests
             {
                 { "name", "b" }, { "sync_name", "y" }, { "Child.label", "c" }, { "Parts[1].label", "changed" }, { "Parts[2].label", "new" },
             }, differences);
+            Assert.Equal(new Dictionary<string, object> { { "Child.label", null } }, ObjectDiffer.GetDifferences(new Shape { Child = { Label = "c" } }, new Shape { Child = null }));
         }
 
         [Fact]
@@ -110,6 +111,7 @@ namespace quaritor.Neptune.Tests
             var delta = Assert.Single(deltas);
             Assert.Equal("TodoItem-n1", delta.Id);
             Assert.DoesNotContain("draft", delta.Updates.Keys);
+            Assert.Single(DeltaProcessUtils.ProcessItems(new List<TodoItem> { new TodoItem { NId = "n3", Text = "v" } }, new List<TodoItem>(), null));
         }
 
         [Fact]

@@ -148,8 +148,8 @@ public static class DeltaProcessUtils
         var merged = new List<IStoreDelta>();
         foreach (var updateDelta in newDeltas)
         {
-            // Existing deltas are matched by Id; null existing deltas throw here.
-            var mergedResolver = MergeDelta(existingDeltas.FirstOrDefault(x => x.Id == updateDelta.Id), updateDelta);
+            // Existing deltas are matched by Id; with null existing deltas the new delta stands.
+            var mergedResolver = MergeDelta(existingDeltas?.FirstOrDefault(x => x.Id == updateDelta.Id), updateDelta);
             merged.Add(mergedResolver);
         }
 

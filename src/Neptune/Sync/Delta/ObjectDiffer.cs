@@ -47,8 +47,8 @@ namespace quaritor.Neptune.Sync.Delta
         {
             if (left == null && right == null) return;
 
-            // Check for circular references
-            if (visited.Contains(right))
+            // Check for circular references; a null right side is never one
+            if (right != null && visited.Contains(right))
             {
                 return;
             }
