@@ -21,8 +21,8 @@ namespace quaritor.Neptune.Tests
             var deltas = Enumerable.Range(0, 5).Select(i => new DeltaDTO
             {
                 NId = $"n{i}",
-                Updates = new Dictionary<string, object> { { "text", $"t{i}" }, { "modified_at", 10 * i } },
-                UnixTimeStamps = new TimestampsDelta { { "text", 1 }, { "modified_at", 1 } },
+                Updates = new Dictionary<string, object> { { "text", $"t{i}" }, { "modified_at", 10 * i }, { "_deleted_at", i == 4 ? 40 : -1 } },
+                UnixTimeStamps = new TimestampsDelta { { "text", 1 }, { "modified_at", 1 }, { "_deleted_at", 1 } },
             }).ToList();
             var resolved = await RemoteServiceResolver<StoreDelta>.SendToResolveTable("u", user, TableMapInfo.From<TodoItem>("notes", "user_id"), 0, deltas);
             Assert.True(resolved.Success);
@@ -33,6 +33,8 @@ namespace quaritor.Neptune.Tests
             var changed = await RemoteServiceQuery.QueryTableDataAsyncTask<DeltaDTO>("u", user, "notes", "user_id", "nid", null, new[] { "nid" }, conditions, (response, index, total, items) => pages++);
             Assert.Equal(new[] { "n2", "n3", "n4" }, changed.Items.Select(item => item.NId));
             Assert.Equal(2, pages);
+            var notDeleted = await UserTableQueries.QueryRemoteTableChangesSince<DeltaDTO>("u", user, new List<string> { "n2" }, 10, TableMapInfo.From<TodoItem>("notes", "user_id"));
+            Assert.Equal(new[] { "n3" }, notDeleted.Items.Select(item => item.NId));
 
             var rows = await RemoteServiceResolver<StoreDelta>.GetTableDataAsyncTask<JObject>(user, new List<string> { "n1", "n3" });
             Assert.Equal(new[] { "t1", "t3" }, rows.Select(row => (string)row["text"]));

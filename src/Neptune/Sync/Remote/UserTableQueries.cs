@@ -21,9 +21,10 @@ namespace quaritor.Neptune.Sync.Remote
 
 			if ( localChangedIds != null && localChangedIds.Count > 0 )
 			{
-				// When local changes exist, the not-deleted condition is replaced, not joined;
-				// rows the client changed itself are excluded so local edits are not overwritten.
+				// When local changes exist, rows the client changed itself are excluded as well,
+				// so local edits are not overwritten.
 				var op = new Condition() { op = "NIN", args = new object[] { tableMapInfo.SortKey, localChangedIds } };
+				System.Array.Resize( ref conditions, conditions.Length + 1 );
 				conditions[conditions.Length - 1] = op;
 			}
 
