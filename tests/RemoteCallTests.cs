@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
 using quaritor.Neptune.Stubs;
 using quaritor.Neptune.Sync;
 using quaritor.Neptune.Sync.DataObjects;
@@ -36,8 +35,31 @@ namespace quaritor.Neptune.Tests
             var notDeleted = await UserTableQueries.QueryRemoteTableChangesSince<DeltaDTO>("u", user, new List<string> { "n2" }, 10, TableMapInfo.From<TodoItem>("notes", "user_id"));
             Assert.Equal(new[] { "n3" }, notDeleted.Items.Select(item => item.NId));
 
-            var rows = await RemoteServiceResolver<StoreDelta>.GetTableDataAsyncTask<JObject>(user, new List<string> { "n1", "n3" });
-            Assert.Equal(new[] { "t1", "t3" }, rows.Select(row => (string)row["text"]));
+            var rows = await RemoteServiceResolver<StoreDelta>.GetTableDataAsyncTask<TodoItem>(user, new List<string> { "n1", "n3" });
+            Assert.Equal(new[] { "t1", "t3" }, rows.Select(row => row.Text));
+        }
+
+        /// <summary>
+        /// Answers each call with the next queued response.
+        /// </summary>
+        private class ScriptedInvoker : IServerInvoker
+        {
+            public readonly Queue<InvokeResponse> Responses = new Queue<InvokeResponse>();
+            public Task<InvokeResponse> Invoke(string apiFunction, AccessCredentials credentials, string payload) => Task.FromResult(Responses.Dequeue());
+        }
+
+        [Fact]
+        public async Task FailedCallsComeBackAsErrorsWithoutBeingSentAgain()
+        {
+            var invoker = new ScriptedInvoker();
+            invoker.Responses.Enqueue(new InvokeResponse { Code = 5, Message = "down" });
+            TestSupport.InitSync(invoker);
+            var responses = await RemoteServiceResolver<StoreDelta>.GetTableDataAsyncTask<TodoItem>(null, new List<string> { "n1" }, new string[0]);
+            Assert.Equal(5, Assert.Single(responses).Code);
+
+            invoker.Responses.Enqueue(new InvokeResponse { JsonPayload = "{\"ErrorCode\":3,\"ErrorMessage\":\"denied\"}" });
+            var page = await RemoteServiceQuery.QueryTableDataAsyncTask<DeltaDTO>("u", null, "notes", "user_id", "nid");
+            Assert.Equal((3, 0), (page.ErrorCode, page.Items.Length));
         }
     }
 }

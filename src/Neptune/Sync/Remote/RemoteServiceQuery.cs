@@ -33,14 +33,14 @@ namespace quaritor.Neptune.Sync.Remote
 				var loopResponse = invokeResponse.JsonPayload.FromJson<QueryResponse<T>>();
 
 				nextToken = loopResponse.NextToken;
-				// Throws if a page deserializes with null Items, for example an error page without
-				// an item array.
-				items.AddRange(loopResponse.Items);
+				// A page with null Items, for example an error page without an item array, adds
+				// nothing.
+				items.AddRange(loopResponse.Items ?? new T[0]);
 				rResponse = loopResponse;
 				
 				// Progress indexes are fixed at 0 of 1 because the page count is unknown
 				// beforehand.
-				onProgressCallback?.Invoke(loopResponse,0,1,loopResponse.Items.ToArray());
+				onProgressCallback?.Invoke(loopResponse,0,1,loopResponse.Items?.ToArray());
 
 				loop = !string.IsNullOrEmpty(nextToken) && loopResponse.ErrorCode==0;
 			}

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using quaritor.Neptune.Sync.DataObjects;
 
 namespace quaritor.Neptune.Sync.Remote
@@ -21,14 +22,14 @@ namespace quaritor.Neptune.Sync.Remote
 		public const int CAPACITY_DELAY_MS = 100;
 
 		/// <summary>
-		/// Flattens every page's Datas into one list; the cast fails if the items are not already
-		/// of type T.
+		/// Flattens every page's Datas into one list, each item converted to T; entries without
+		/// Datas, such as errors, add nothing.
 		/// </summary>
 		public static async Task<List<T>> GetTableDataAsyncTask<T>(AccessCredentials credentials, List<string> ids,
 			Action<Response, int, int, T[]> onProgressCallback = null)
 		{
 			var responses = await GetTableDataAsyncTask<T>(credentials, ids, new string[] { },onProgressCallback);
-			return responses.SelectMany(x => x.Datas).Cast<T>().ToList();
+			return responses.SelectMany(x => x.Datas ?? new object[0]).Select(x => JToken.FromObject(x).ToObject<T>()).ToList();
 		}
 		
 		public static async Task<List<Response>> GetTableDataAsyncTask<T>(AccessCredentials credentials, List<string> itemids,
@@ -37,8 +38,8 @@ namespace quaritor.Neptune.Sync.Remote
 			var responses = new List<Response>();
 
 			var count = 0;
-			// The loop advances only on a successful parse; an invoke, parse or failure response
-			// leaves count unchanged, so the same request is sent again.
+			// Each batch is sent once; an invoke, parse or failure response is recorded and the
+			// loop moves on.
 			while (count < itemids.Count)
 			{
 				// Sends every remaining id, not a fixed-size batch; count moves by however many
@@ -68,7 +69,7 @@ namespace quaritor.Neptune.Sync.Remote
 					{
 						responses.Add(new Response()
 						{
-							Code = invokeResponse.Code, Message = "JSON_PARSE_ERROR(" + ex.Message + ")",
+							Code = 790531, Message = "JSON_PARSE_ERROR(" + ex.Message + ")",
 						});
 					}
 					else if ( !result.Success)
@@ -91,10 +92,10 @@ namespace quaritor.Neptune.Sync.Remote
 						{
 							responses.Add(new Response() { Code = 790531, Message = "GETLOGDATA_PARSE_ERROR[" + exception.Message + "]"});
 						}
-
-						count += ids.Length;
 					}
 				}
+
+				count += ids.Length;
 			}
 
 			return responses;
