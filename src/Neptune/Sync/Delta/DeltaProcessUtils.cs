@@ -41,13 +41,13 @@ public static class DeltaProcessUtils
             
             var sItem = toUpdate as ISyncableObject;
             // Items that produced no delta keep their own timestamps.
-            var tableResolver = updateDeltas.FirstOrDefault(x => NeptuneId.Value(x) == NeptuneId.Value(sItem));
-            if (tableResolver == null) return;
+            var delta = updateDeltas.FirstOrDefault(x => NeptuneId.Value(x) == NeptuneId.Value(sItem));
+            if (delta == null) return;
             // Taking the per-key maximum means neither the item nor the delta loses a newer field
             // time; both then hold the same merged dictionary.
-            var ts = TimestampsDelta.Merge(sItem!.UnixTimeStamps, tableResolver.UnixTimeStamps);
+            var ts = TimestampsDelta.Merge(sItem!.UnixTimeStamps, delta.UnixTimeStamps);
             sItem.UnixTimeStamps = ts;
-            tableResolver.UnixTimeStamps = ts;
+            delta.UnixTimeStamps = ts;
         });
         
         return updateDeltas;
@@ -55,33 +55,31 @@ public static class DeltaProcessUtils
     
     private static List<IStoreDelta> CreateDeltaList(Type subjectType, List<object> items, List<object> originalItems)
     {
-        var createResolvers = new List<IStoreDelta>();
+        var deltas = new List<IStoreDelta>();
         // Sorting by id only fixes the processing order, and so the order of the returned deltas.
-        var mId = items.OrderBy(x => NeptuneId.Value(x)).ToList();
-        var oId = originalItems.OrderBy(x => NeptuneId.Value(x)).ToList();
+        var sortedItems = items.OrderBy(x => NeptuneId.Value(x)).ToList();
+        var sortedOriginals = originalItems.OrderBy(x => NeptuneId.Value(x)).ToList();
         
         var syncClassName = SyncClass.GetSyncClassName(subjectType);
         var idField = SyncId.GetSyncIdName(subjectType);
         
-        foreach (var nItem in mId)
+        foreach (var nItem in sortedItems)
         {
             var nObject = (ISyncableObject) nItem;
-            var oItem = oId.FirstOrDefault(x => NeptuneId.Value(x) == NeptuneId.Value(nObject));
-            var nJson = ObjectJsonExtension.Jsonify(nObject, false) ?? "{}";
+            var originalItem = sortedOriginals.FirstOrDefault(x => NeptuneId.Value(x) == NeptuneId.Value(nObject));
             // With no matching original, the differ compares against a freshly created empty
             // instance, so every non-default field counts as changed.
-            var updates = ObjectDiffer.GetDifferences(oItem, nItem);            
+            var updates = ObjectDiffer.GetDifferences(originalItem, nItem);            
             updates = RemoveIgnoredFields(updates, GetSyncIgnoreNames(subjectType));
             var ts = nObject.ModifiedAt;
             var delta = DeltaLib.CreateDelta(syncClassName, idField, NeptuneId.Value(nObject), ts);
 
-            var originalItem = originalItems.FirstOrDefault(x => NeptuneId.Value(x) == NeptuneId.Value(nObject));
             // A record with no original counts as new and carries a -1 deletion marker with a -1
             // timestamp.
             if (originalItem == null)
             {
-                delta.UnixTimeStamps["_deleted_at"] = -1;
-                delta.Updates["_deleted_at"] = -1L;
+                delta.UnixTimeStamps[SyncDTOFields.DELETED_AT] = -1;
+                delta.Updates[SyncDTOFields.DELETED_AT] = -1L;
             }
             
             foreach (var u in updates)
@@ -98,10 +96,10 @@ public static class DeltaProcessUtils
                     .Any();
             
             if (hasDifferentFields)
-                createResolvers.Add(delta);
+                deltas.Add(delta);
         }
         
-        return createResolvers;
+        return deltas;
     }
 
     /// <summary>
@@ -149,27 +147,26 @@ public static class DeltaProcessUtils
         foreach (var updateDelta in newDeltas)
         {
             // Existing deltas are matched by Id; with null existing deltas the new delta stands.
-            var mergedResolver = MergeDelta(existingDeltas?.FirstOrDefault(x => x.Id == updateDelta.Id), updateDelta);
-            merged.Add(mergedResolver);
+            var mergedDelta = MergeDelta(existingDeltas?.FirstOrDefault(x => x.Id == updateDelta.Id), updateDelta);
+            merged.Add(mergedDelta);
         }
 
         return merged;
     }
         
     /// <summary>
-    /// The parameter names are the reverse of the call order: the first argument is the existing
-    /// delta and the second is the new one.
+    /// Merges the stored delta of a record into its new delta; either may be null.
     /// </summary>
-    private static IStoreDelta MergeDelta(IStoreDelta delta, IStoreDelta existingDelta)
+    private static IStoreDelta MergeDelta(IStoreDelta existingDelta, IStoreDelta newDelta)
     {
-        if(existingDelta == null)
-            return delta;
-        if(delta == null)
+        if(newDelta == null)
             return existingDelta;
+        if(existingDelta == null)
+            return newDelta;
         
-        // When both are present, the second delta is updated from the first and returned.
-        DeltaLib.UpdateSourceDelta(existingDelta, delta);
-        return existingDelta;
+        // When both are present, the new delta is updated from the existing one and returned.
+        DeltaLib.UpdateSourceDelta(newDelta, existingDelta);
+        return newDelta;
     }
 
 }
