@@ -72,9 +72,9 @@ namespace quaritor.Neptune.Sync.Behaviours
             var itemsResult = await store.GetAsync(subjectType, idsNotOnServer);
             // One blank instance per local item, so each item is diffed against an empty object
             // and every set field becomes part of a delta.
-            var dummyEmptyItems = ((List<object>)itemsResult.Items).Select(x => System.Activator.CreateInstance(subjectType)).ToList();
+            var dummyEmptyItems = itemsResult.Items.Select(x => System.Activator.CreateInstance(subjectType)).ToList();
             var noDeltas = new List<IStoreDelta>();
-            var deltas = Delta.DeltaProcessUtils.ProcessItems(subjectType ,(List<object>)itemsResult.Items, dummyEmptyItems, noDeltas);
+            var deltas = Delta.DeltaProcessUtils.ProcessItems(subjectType ,itemsResult.Items, dummyEmptyItems, noDeltas);
             return deltas;
         }
     }

@@ -29,9 +29,9 @@ namespace quaritor.Neptune.Sync.Behaviours
             var ids = syncOpData.LocalChangedIds.Select(x=> tableName +"-" + x ).ToList();
             var result = await _store.DeleteAsync(typeof(TStoreDelta), ids);
             // Items may be null; the message is only added when at least one delta was deleted.
-            if (((List<object>)result.Items)?.Count > 0)
+            if (result.Items?.Count > 0)
             {
-                pipeContext.AddMessage($"DeleteDeltaBehaviour {((List<object>)result.Items).Count} deleted");
+                pipeContext.AddMessage($"DeleteDeltaBehaviour {result.Items.Count} deleted");
             }
         }
     }

@@ -34,7 +34,7 @@ namespace quaritor.Neptune.Sync.Behaviours
 		public async Task GetAsync( SyncOpData context, PipeContext pipeContext )
 		{
 			// Get replaces Items with a new list instead of clearing and refilling it.
-			context.Items = Process( context ).Cast<object>().ToList();
+			context.Items = Process( context );
 
 			pipeContext.AddMessage( $"ProcessReturnDeltasForGetBehaviour GetAsync {context.Items.Count}" );
 

@@ -86,7 +86,7 @@ namespace quaritor.Neptune.Sync.Behaviours
 				return;
 			}
 
-			_cache.AddRange( (List<object>) sr.Items, context.SubjectType ); // put them in the cache
+			_cache.AddRange( sr.Items, context.SubjectType ); // put them in the cache
 		}
 	}
 }

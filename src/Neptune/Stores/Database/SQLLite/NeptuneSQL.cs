@@ -33,7 +33,7 @@ namespace quaritor.Neptune.Stores.Database.SQLLite
             get => _logError;
             set => _logError = value;
         }
-        private void OnError(global::IResponseDTO response, string message)
+        private void OnError(IResponseDTO response, string message)
         {
             LogError($"SQLLiteConnectionInteface.Error: Code[{response.ErrorCode}] responseMessage[{response.ErrorMessage}] Message[{message}]");
         }
