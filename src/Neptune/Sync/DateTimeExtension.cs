@@ -8,8 +8,7 @@ namespace quaritor.Neptune.Sync
       {
          // Converts local times to UTC first; e.g. 1970-01-01T00:00:10Z gives 10. Any fractional
          // second is dropped.
-         var ut = new DateTimeOffset(dt.ToUniversalTime()).ToUnixTimeSeconds();
-         return ut;
+         return new DateTimeOffset(dt.ToUniversalTime()).ToUnixTimeSeconds();
       }
    }
 }

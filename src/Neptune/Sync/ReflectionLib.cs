@@ -69,8 +69,7 @@ namespace quaritor.Neptune.Sync
          {
             return null;
          }
-         var attr = member.GetCustomAttributes(typeof(SyncPropertyAttribute), true).FirstOrDefault() as SyncPropertyAttribute;
-         return attr;
+         return member.GetCustomAttributes(typeof(SyncPropertyAttribute), true).FirstOrDefault() as SyncPropertyAttribute;
       }
 
       public static string GetSyncTargetName<T>(string member)

@@ -23,15 +23,13 @@ namespace quaritor.Neptune.Sync
       public static string GetSyncPropertyName(PropertyInfo info)
       {
          var attr = info.GetCustomAttribute<SyncPropertyAttribute>();
-         var name = attr?.Name ?? info.Name;
-         return name;
+         return attr?.Name ?? info.Name;
       }
       
       public static string GetSyncPropertyName(FieldInfo info)
       {
          var attr = info.GetCustomAttribute<SyncPropertyAttribute>();
-         var name = attr?.Name ?? info.Name;
-         return name;
+         return attr?.Name ?? info.Name;
       }
    }
 }

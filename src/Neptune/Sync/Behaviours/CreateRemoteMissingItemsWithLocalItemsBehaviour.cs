@@ -74,8 +74,7 @@ namespace quaritor.Neptune.Sync.Behaviours
             // and every set field becomes part of a delta.
             var dummyEmptyItems = itemsResult.Items.Select(x => System.Activator.CreateInstance(subjectType)).ToList();
             var noDeltas = new List<IStoreDelta>();
-            var deltas = Delta.DeltaProcessUtils.ProcessItems(subjectType ,itemsResult.Items, dummyEmptyItems, noDeltas);
-            return deltas;
+            return Delta.DeltaProcessUtils.ProcessItems(subjectType ,itemsResult.Items, dummyEmptyItems, noDeltas);
         }
     }
 }

@@ -39,8 +39,7 @@ namespace quaritor.Neptune.Sync.Behaviours
             // message errors halt there.
             if (response.ErrorCode != 0)
             {
-                string message = response.ErrorMessage;
-                pipeContext.AddError(response.ErrorCode, message);
+                pipeContext.AddError(response.ErrorCode, response.ErrorMessage);
             }
         }
 
@@ -54,8 +53,7 @@ namespace quaritor.Neptune.Sync.Behaviours
             pipeContext.AddMessage($"Found {syncOpData.RemoteChangedIds.Count} online since[{syncOpData.SinceTimeStamp}] - [{string.Join(", ", syncOpData.RemoteChangedIds)}]");
             if (response.ErrorCode != 0)
             {
-                string message = response.ErrorMessage;
-                pipeContext.AddError(response.ErrorCode, message);
+                pipeContext.AddError(response.ErrorCode, response.ErrorMessage);
             }
             return response;
         }

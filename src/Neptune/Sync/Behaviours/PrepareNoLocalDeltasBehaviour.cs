@@ -76,8 +76,7 @@ namespace quaritor.Neptune.Sync.Behaviours
 			var syncables = sResult.Items;
 
 			// ToDictionary throws if the store returns two objects with the same NId.
-			var dict = syncables.ToDictionary( x => NeptuneId.Value( x ), y => y as ISyncableObject );
-			return dict;
+			return syncables.ToDictionary( x => NeptuneId.Value( x ), y => y as ISyncableObject );
 		}
 
 		private async Task<List<string>> GetLocalDeltaIds( INeptuneStore store, Type subjectType )
@@ -86,10 +85,10 @@ namespace quaritor.Neptune.Sync.Behaviours
 
 			// The class name is placed straight into the where clause text, so the clause depends
 			// on exactly what GetSyncClassName returns.
-			var deltas = await store.GetNIds( NeptuneSync.StoreDeltaType,
+			var deltaIds = await store.GetNIds( NeptuneSync.StoreDeltaType,
 				new WhereClauses(
 					$"table_name = '{className}'" ) );
-			return deltas
+			return deltaIds
 				.Select( x => NeptuneId.Value( x ) )
 				.ToList();
 		}
@@ -135,8 +134,7 @@ namespace quaritor.Neptune.Sync.Behaviours
 				var deltaTimeStamps = delta.UnixTimeStamps;
 				var syncableTimeStamps = syncableObject?.UnixTimeStamps ?? new TimestampsDelta();
 
-				var newTimeStamps = syncableTimeStamps.Merge( deltaTimeStamps );
-				delta.UnixTimeStamps = newTimeStamps;
+				delta.UnixTimeStamps = syncableTimeStamps.Merge( deltaTimeStamps );
 			}
 		}
 	}

@@ -54,8 +54,7 @@ namespace quaritor.Neptune.Sync.Behaviours
 				// instance of SubjectType when none matches. That type needs a parameterless
 				// constructor.
 				var syncableObject = GetOrCreate( syncOpData.SubjectType, syncableObjects, storeDelta.NId );
-				var result = UpdateByJson( storeDelta, syncableObject );
-				returnObjects.Add( result );
+				returnObjects.Add( UpdateByJson( storeDelta, syncableObject ) );
 			}
 
 			return returnObjects;
@@ -66,8 +65,7 @@ namespace quaritor.Neptune.Sync.Behaviours
 			var find = syncableObjects?.Find( x => NeptuneId.Value( x ) == id );
 			if ( find == null )
 			{
-				var newObject = Activator.CreateInstance( type );
-				find = (ISyncableObject) newObject;
+				find = (ISyncableObject) Activator.CreateInstance( type );
 			}
 
 			return find;
@@ -107,7 +105,6 @@ namespace quaritor.Neptune.Sync.Behaviours
 			var changeSet = delta.Updates;
 			string query = "";
 
-			var className = SyncClass.GetSyncClassName<T>();
 			var idName = SyncId.GetSyncIdName<T>();
 
 			foreach ( var keyValuePair in changeSet )

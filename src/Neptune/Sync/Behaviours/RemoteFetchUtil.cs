@@ -59,14 +59,12 @@ namespace quaritor.Neptune.Sync.Behaviours
 		/// </summary>
 		public static async Task<QueryResponse<DeltaDTO>> GetRemoteChangesSince( string identityId, AccessCredentials credentials, List<string> localChangedIds, uint sinceTimeStamp, TableMapInfo tableMapInfo )
 		{
-			var response = await UserTableQueries.QueryRemoteTableChangesSince<DeltaDTO>(
+			return await UserTableQueries.QueryRemoteTableChangesSince<DeltaDTO>(
 				identityId,
 				credentials,
 				localChangedIds,
 				sinceTimeStamp,
 				tableMapInfo );
-
-			return response;
 		}
 
 		public static async Task<QueryResponse<DeltaDTO>> GetRemoteDeleteChangesSince( SyncOpData syncOpData )

@@ -43,20 +43,14 @@ namespace quaritor.Neptune.Sync.Behaviours
         {
             Logger.Debug( $"SendToServerBehaviour send {syncOpData.SendToServerDeltas.Count}" );
 
-			var dtoDeltas = syncOpData.SendToServerDeltas.Select( x =>
-			{
-				var dto = DeltaDTO.FromStoreDelta( x );
-				return dto;
-			} ).ToList();
+			var dtoDeltas = syncOpData.SendToServerDeltas.Select( x => DeltaDTO.FromStoreDelta( x ) ).ToList();
 
-            var result = await RemoteServiceResolver<TStoreDelta>.SendToResolveTable(
+            return await RemoteServiceResolver<TStoreDelta>.SendToResolveTable(
 							syncOpData.IdentityId,
 							syncOpData.Credentials,
 							syncOpData.TableMapInfo,
 							syncOpData.SyncAtTimestamp,
 							dtoDeltas);
-
-            return result;
         }
     }
 }

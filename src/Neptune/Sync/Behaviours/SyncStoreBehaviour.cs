@@ -33,7 +33,7 @@ namespace quaritor.Neptune.Sync.Behaviours
 
 			try
 			{
-				StoreResult result = await _store.CommitAsync(syncOpData.SubjectType, syncOpData.Items, syncOpData.PropData);
+				await _store.CommitAsync(syncOpData.SubjectType, syncOpData.Items, syncOpData.PropData);
 			}
 			catch (Exception ex)
 			{
@@ -53,7 +53,7 @@ namespace quaritor.Neptune.Sync.Behaviours
 			try
 			{
 				// The get step also commits the items, with no empty-list guard.
-				StoreResult result = await _store.CommitAsync(syncOpData.SubjectType, syncOpData.Items, syncOpData.PropData);
+				await _store.CommitAsync(syncOpData.SubjectType, syncOpData.Items, syncOpData.PropData);
 			}
 			catch (Exception ex)
 			{
@@ -71,7 +71,7 @@ namespace quaritor.Neptune.Sync.Behaviours
 			try
 			{
 				// Deletes by the ids on the op data rather than by its items.
-				StoreResult result = await _store.DeleteAsync(syncOpData.SubjectType, syncOpData.Ids);
+				await _store.DeleteAsync(syncOpData.SubjectType, syncOpData.Ids);
 			}
 			catch (Exception ex)
 			{

@@ -159,7 +159,7 @@ namespace quaritor.Neptune.Sync.Controller
             // No credentials and zero timestamps. Whatever the pipeline returns is discarded and
             // the method always returns null.
             var syncOps = CreateSyncOpData<T>(null, ActionType.Commit, 0, 0);
-            var forcePushResponse = await _neptuneForcePushTable.SyncCommit<T>(syncOps);
+            await _neptuneForcePushTable.SyncCommit<T>(syncOps);
             return null;
         }
 
@@ -194,7 +194,7 @@ namespace quaritor.Neptune.Sync.Controller
         /// </summary>
         static NeptunePipeline CreateCommitPipeline(INeptuneStore store)
         {
-            var commitP = new NeptunePipeline(new FetchLocalDeltaIdsBehaviour<TStoreDelta>(store),
+            return new NeptunePipeline(new FetchLocalDeltaIdsBehaviour<TStoreDelta>(store),
                new FetchRemoteChangedIdsBehaviour(),
                new FetchLocalDeltasBehaviour<TStoreDelta>(store),
                new SendToServerBehaviour<TStoreDelta>(),
@@ -208,7 +208,6 @@ namespace quaritor.Neptune.Sync.Controller
                     BatchSize = 25,
                     SequentialBatchSize = 5
                 };
-            return commitP;
         }
 
         /// <summary>
@@ -216,7 +215,7 @@ namespace quaritor.Neptune.Sync.Controller
         /// </summary>
         static NeptunePipeline CreateGetPipeline(INeptuneStore store)
         {
-            var commitP = new NeptunePipeline(
+            return new NeptunePipeline(
                 new FetchLocalDeltaIdsBehaviour<TStoreDelta>(store),
                 new FetchRemoteChangedIdsBehaviour(),
                 new PrepareNoLocalDeltasBehaviour(store),
@@ -230,7 +229,6 @@ namespace quaritor.Neptune.Sync.Controller
                 BatchSize = 50,
                 SequentialBatchSize = 5
             };
-            return commitP;
         }
 
         /// <summary>
@@ -238,19 +236,18 @@ namespace quaritor.Neptune.Sync.Controller
         /// </summary>
         static NeptunePipeline CreateDeletePipeline(INeptuneStore store)
         {
-            var delP = new NeptunePipeline(
+            return new NeptunePipeline(
                     new FetchRemoteChangedIdsBehaviour(),
                     new SyncStoreBehaviour(store))
             {
                 Id = "SyncDelete",
                 BatchSize = 50
             };
-            return delP;
         }
 
         static NeptunePipeline CreateRemoteMissingPipeline(INeptuneStore store)
         {
-            var delP = new NeptunePipeline(
+            return new NeptunePipeline(
                     new FetchRemoteChangedIdsBehaviour(),
                     new CreateRemoteMissingItemsWithLocalItemsBehaviour<TStoreDelta>(store))
             {
@@ -260,7 +257,6 @@ namespace quaritor.Neptune.Sync.Controller
                 BatchSize = 25,
                 SequentialBatchSize = 5
             };
-            return delP;
         }
     }
 }

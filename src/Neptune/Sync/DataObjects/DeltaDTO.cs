@@ -23,7 +23,6 @@ public class DeltaDTO : IDeltaCommon
         // Converting through JSON drops every store-only field, such as table name or id, that
         // DeltaDTO does not declare.
         var jsonStoreDelta = JsonConvert.SerializeObject(delta);
-        var deltaDto = JsonConvert.DeserializeObject<DeltaDTO>(jsonStoreDelta);
-        return deltaDto;
+        return JsonConvert.DeserializeObject<DeltaDTO>(jsonStoreDelta);
     }
 }

@@ -30,8 +30,7 @@ namespace quaritor.Neptune.Sync.Delta
 				Math.Max(source.ModifiedAt, modified.ModifiedAt));
 			// The merged delta shares source's dictionaries rather than copying them, so the merge
 			// below also changes source.
-			var updates = source.Updates;
-			mergedDelta.Updates = updates;
+			mergedDelta.Updates = source.Updates;
 			mergedDelta.UnixTimeStamps = source.UnixTimeStamps;
 
 			UpdateSourceDelta(mergedDelta, modified);

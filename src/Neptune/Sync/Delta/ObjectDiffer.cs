@@ -124,8 +124,7 @@ namespace quaritor.Neptune.Sync.Delta
 
             var syncName = syncAttr?.Name;
             var jsonName = jsonAttr?.PropertyName;
-            var propertyName = syncName ?? jsonName ?? prop.Name;
-            return propertyName;
+            return syncName ?? jsonName ?? prop.Name;
         }
 
         private static bool IsSimpleType(Type type)

@@ -25,8 +25,7 @@ namespace quaritor.Neptune.Sync.Remote
       public async Task<InvokeResponse> Invoke(string apiFunction, AccessCredentials credentials, string payload)
       {
           var body = await LambdaInvoker.InvokeLambdaFunctionAsync(credentials.AccessKeyId, credentials.SecretAccessKey, credentials.SessionToken, REGION, apiFunction, payload);
-          var response = new InvokeResponse { Code = 0, Message = "Success", JsonPayload = body};
-          return response;
+          return new InvokeResponse { Code = 0, Message = "Success", JsonPayload = body};
       }
    }
 }

@@ -28,7 +28,7 @@ namespace quaritor.Neptune.Sync.Remote
 				conditions[conditions.Length - 1] = op;
 			}
 
-			var result = await RemoteServiceQuery.QueryTableDataAsyncTask<T>(identityId,accessCredentials,
+			return await RemoteServiceQuery.QueryTableDataAsyncTask<T>(identityId,accessCredentials,
 				tableMapInfo.TableName,
 				tableMapInfo.PrimaryKey,
 				tableMapInfo.SortKey,
@@ -43,8 +43,6 @@ namespace quaritor.Neptune.Sync.Remote
 
 					onQueryResponse?.Invoke(response, index, total);
 				});
-
-			return result;
 		}
 
 		public static async Task<QueryResponse<T>> QueryRemoteTableDeletedSince<T>(string identityId,
@@ -57,7 +55,7 @@ namespace quaritor.Neptune.Sync.Remote
 				new Condition() { op = "GT", args = new object[] { "modified_at", sinceTimeStamp } },
 			};
 
-			var result = await RemoteServiceQuery.QueryTableDataAsyncTask<T>(identityId,accessCredentials,
+			return await RemoteServiceQuery.QueryTableDataAsyncTask<T>(identityId,accessCredentials,
 				tableMapInfo.TableName,
 				tableMapInfo.PrimaryKey,
 				tableMapInfo.SortKey,
@@ -72,8 +70,6 @@ namespace quaritor.Neptune.Sync.Remote
 
 					onQueryResponse?.Invoke(response, index, total);
 				});
-
-			return result;
 		}
 	}
 }

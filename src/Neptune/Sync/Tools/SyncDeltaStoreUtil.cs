@@ -31,8 +31,7 @@ namespace quaritor.Neptune.Sync.Tools
 
          // Works out field changes from the new items, the stored originals and any deltas already
          // held for them.
-         var updateDeltas = DeltaProcessUtils.ProcessItems(subjectType, items, originalItems, existingDeltas);
-         return updateDeltas;
+         return DeltaProcessUtils.ProcessItems(subjectType, items, originalItems, existingDeltas);
       }
 
       /// <summary>
@@ -46,9 +45,8 @@ namespace quaritor.Neptune.Sync.Tools
       public static List<IStoreDelta> CreateDeltaItems(System.Type subjectType, List<object> originalItems, 
                                                        List<IStoreDelta> existingDeltas, List<object> updatedItems)
       {
-         var updateDeltas = DeltaProcessUtils.ProcessItems(subjectType, updatedItems, originalItems, 
+         return DeltaProcessUtils.ProcessItems(subjectType, updatedItems, originalItems, 
                                                            existingDeltas);
-         return updateDeltas;
       }
 
 
@@ -97,15 +95,13 @@ namespace quaritor.Neptune.Sync.Tools
       {
          var subjectItemsToProcessForLater = await store.GetAsync(subjectType, localChangedIds);
 
-         var localIds = subjectItemsToProcessForLater.Items.Cast<ISyncableObject>().ToList();
-         return localIds;
+         return subjectItemsToProcessForLater.Items.Cast<ISyncableObject>().ToList();
       }
 
       public static async Task<List<string>> GetLocalDeltaIds(INeptuneStore store, System.Type subjectType)
       {
-         var deltaIds = await store.GetNIds<TStoreDelta>
+         return await store.GetNIds<TStoreDelta>
                                               (new WhereClauses(new[] { $"table_name = '{SyncClass.GetSyncClassName(subjectType)}'" }));
-         return deltaIds;
       }
 
       public static async Task<List<string>> GetLocalDeltaObjectIds(INeptuneStore store, System.Type subjectType)
