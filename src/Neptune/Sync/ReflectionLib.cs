@@ -8,9 +8,9 @@ namespace quaritor.Neptune.Sync
    {
       public static string GetSyncClassName<T>()
       {
-         var type = GetSyncClassType<T>();
+         var attr = GetSyncClassType<T>();
          // Inherited SyncClass markers count, because the lookup passes inherit: true.
-         return type?.Name ?? typeof(T).Name;
+         return attr?.Name ?? typeof(T).Name;
       }
 
       public static string GetSyncClassName(Type type)

@@ -45,18 +45,18 @@ namespace quaritor.Neptune.Sync.Behaviours
 
     public static class SyncRemoteMissingItemsSupport
     {
-        public static async Task<List<string>> GetFilteredIds<T>(INeptuneStore _store, List<string> filterIds)
+        public static async Task<List<string>> GetFilteredIds<T>(INeptuneStore store, List<string> filterIds)
         {
-            return await GetFilteredIds(typeof(T), _store, filterIds);
+            return await GetFilteredIds(typeof(T), store, filterIds);
         }
 
         /// <summary>
         /// Example: local ids [a,b,c] with filter [b] gives [a,c]. Except also removes duplicate
         /// local ids.
         /// </summary>
-        public static async Task<List<string>> GetFilteredIds(Type subjectType, INeptuneStore _store, List<string> filterIds)
+        public static async Task<List<string>> GetFilteredIds(Type subjectType, INeptuneStore store, List<string> filterIds)
         {
-            var localStoredIds = await _store.GetNIds(subjectType).ConfigureAwait(false);
+            var localStoredIds = await store.GetNIds(subjectType).ConfigureAwait(false);
             var ids = localStoredIds.Except(filterIds).ToList();
             if (ids.Any()) return ids;
             return new List<string>();
