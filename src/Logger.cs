@@ -14,9 +14,4 @@ public static class Logger
     {
         Console.Error.WriteLine(message);
     }
-
-    public static void LogError(string message)
-    {
-        Error(message);
-    }
 }

@@ -4,7 +4,7 @@ namespace quaritor.Neptune.Sync
 {
    public class AccessCredentials
    {
-      public String IdentityId { get; set; } = string.Empty;
+      public string IdentityId { get; set; } = string.Empty;
       public object Credentials { get; set; }
       public object TemporaryCredentials { get; set; }
 

@@ -15,7 +15,7 @@ namespace quaritor.Neptune.Sync
         /// Stays null until Init runs, so every accessor below throws a NullReferenceException if
         /// it is read first.
         /// </summary>
-        private static SyncConfig _config { get; set; }
+        private static SyncConfig _config;
         internal static IServerInvoker ServerInvoker => _config.ServerInvoker;
         internal static IPayloadInjector PayloadInjector => _config.PayloadInjector;
         internal static Type StoreDeltaType => _config.StoreDeltaType;

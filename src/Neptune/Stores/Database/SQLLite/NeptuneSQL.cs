@@ -27,7 +27,7 @@ namespace quaritor.Neptune.Stores.Database.SQLLite
             set => _log = value;
         }
 
-        private static Action<string> _logError = Logger.LogError;
+        private static Action<string> _logError = Logger.Error;
         public static Action<string> LogError
         {
             get => _logError;
