@@ -15,8 +15,8 @@ namespace quaritor.Neptune.Sync.Remote
 		{
 			var conditions = new Condition[]
 			{
-				new Condition() { op = "GT", args = new object[] { "modified_at", sinceTimeStamp } },
-				new Condition() { op = "LT", args = new object[] { "_deleted_at", "modified_at" } },
+				new Condition() { op = "GT", args = new object[] { SyncDTOFields.MODIFIED_AT, sinceTimeStamp } },
+				new Condition() { op = "LT", args = new object[] { SyncDTOFields.DELETED_AT, SyncDTOFields.MODIFIED_AT } },
 			};
 
 			if ( localChangedIds != null && localChangedIds.Count > 0 )
@@ -33,7 +33,7 @@ namespace quaritor.Neptune.Sync.Remote
 				tableMapInfo.PrimaryKey,
 				tableMapInfo.SortKey,
 				null,
-				new string[]{tableMapInfo.SortKey, "modified_at"},
+				new string[]{tableMapInfo.SortKey, SyncDTOFields.MODIFIED_AT},
 				conditions, (response, index, total, items) =>
 				{
 					if ( response.ErrorCode != 0 )
@@ -51,8 +51,8 @@ namespace quaritor.Neptune.Sync.Remote
 		{
 			var conditions = new Condition[]
 			{
-				new Condition() { op = "GTE", args = new object[] { "_deleted_at", "modified_at" } },
-				new Condition() { op = "GT", args = new object[] { "modified_at", sinceTimeStamp } },
+				new Condition() { op = "GTE", args = new object[] { SyncDTOFields.DELETED_AT, SyncDTOFields.MODIFIED_AT } },
+				new Condition() { op = "GT", args = new object[] { SyncDTOFields.MODIFIED_AT, sinceTimeStamp } },
 			};
 
 			return await RemoteServiceQuery.QueryTableDataAsyncTask<T>(identityId,accessCredentials,
