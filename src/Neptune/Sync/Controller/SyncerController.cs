@@ -174,7 +174,7 @@ namespace quaritor.Neptune.Sync.Controller
                 Credentials = serviceCredentials,
                 SinceTimeStamp = since,
                 SyncAtTimestamp = syncTimestamp,
-                TableMapInfo = _tableOnlineNameMap[(typeof(T).Name)],
+                TableMapInfo = _tableOnlineNameMap[typeof(T).Name],
                 ActionType = actionType
             };
         }
